@@ -410,6 +410,14 @@ namespace SetupCustomAction
 
         private void CreateLogFile()
         {
+            try
+            {
+                Directory.CreateDirectory(_path + "\\Logs");
+                _fs = new FileStream(_path + "\\Logs\\installed.txt", FileMode.Create, FileAccess.Write);
+            }
+            catch
+            {
+            }
         }
 
         public void LogToFile(Exception ex)
@@ -422,6 +430,8 @@ namespace SetupCustomAction
         {
             try
             {
+                _arr = Encoding.ASCII.GetBytes(msg + "\n");
+                _fs?.Write(_arr, 0, _arr.Length);
             }
             catch (Exception ex)
             {
