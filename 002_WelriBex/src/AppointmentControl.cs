@@ -1,3 +1,4 @@
+using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using Serilog;
 using System;
@@ -107,7 +108,7 @@ namespace WelriBex
             RibbonWelriBex.Instance?.UpdateRibbon_IsActiveChanged(false);
         }
 
-        public void UpdateProperties(string property, bool isDirty)
+        public void UpdateProperties(string property = null, bool isDirty = false, bool startTimer = false)
         {
             switch (property)
             {
@@ -173,7 +174,7 @@ namespace WelriBex
 
             // The dirty flag is set last because the pruning step above may already have set it,
             // and this call's argument takes precedence.
-            Model.IsDirty = isDirty;
+            Model.IsDirty = isDirty || startTimer;
 
             RibbonWelriBex.Instance?.UpdateRibbon_IsActiveChanged(false);
 
@@ -198,6 +199,21 @@ namespace WelriBex
         }
 
         private delegate void BlinkInvokedDelegate(Control control);
+
+        /// <summary>
+        /// Runs on a worker thread: flashes the control's background three times on the UI thread,
+        /// then restores it.
+        /// </summary>
+        private void BlinkInvoked(Control control)
+        {
+            var backColor = control.BackColor;
+            for (int i = 0; i < 6; i++)
+            {
+                var color = i % 2 == 0 ? Color.LightCoral : backColor;
+                control.InvokeOnUiThreadIfRequired(() => control.BackColor = color);
+                System.Threading.Thread.Sleep(150);
+            }
+        }
 
         #region EventHandlers
 

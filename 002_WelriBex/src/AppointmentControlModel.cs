@@ -97,7 +97,7 @@ namespace WelriBex
             // user change.
             IsDirty = false;
         }
-        public bool Calculate( string property, bool dragDrop)
+        public bool Calculate( string property = null, bool dragDrop = false)
         {
             Utils.LogMethodName("- " + property);
             try

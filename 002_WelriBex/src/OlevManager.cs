@@ -525,7 +525,7 @@ namespace WelriBex
         /// Registers a manager for an appointment. Above 200 entries, the oldest ones are released
         /// first so the list stays bounded.
         /// </summary>
-        internal static void AddOlev(object owner, AppointmentItem at, bool createAppointmentControl)
+        internal static void AddOlev(object owner, AppointmentItem at, bool createAppointmentControl = true)
         {
             if (OlevManagers.Count > 200)
             {
@@ -539,6 +539,121 @@ namespace WelriBex
 
             OlevManager olev = new OlevManager(owner, at, createAppointmentControl);
             OlevManagers.Add(olev);
+        }
+
+        /// <summary>
+        /// Binds an appointment to the Inspector or Explorer it is shown in: its item and window events,
+        /// and, with createAppointmentControl, the task pane with its save and refresh timers. An
+        /// Explorer shows the pane of its selected appointment only, so its other managers are released.
+        /// </summary>
+        private OlevManager(object owner, AppointmentItem at, bool createAppointmentControl)
+        {
+            Utils.LogMethodName($" - {Utils.ToString(at)}");
+            _creationTime = DateTime.Now;
+            _at = at;
+            _inspector = owner as Inspector;
+            _explorer = owner as Explorer;
+            _calendar = (at.Parent as MAPIFolder) ?? ((at.Parent as AppointmentItem)?.Parent as MAPIFolder);
+            if (_inspector != null) _ribbons = Globals.Ribbons[_inspector];
+            if (_explorer != null) _ribbons = Globals.Ribbons[_explorer];
+
+            if (_explorer != null)
+                foreach (var other in OlevManagers.Where(x => x._explorer == _explorer).ToList())
+                    other.ReleaseOlev(true);
+
+            var events = (ItemEvents_10_Event)_at;
+            events.Write += Item_Write;
+            events.AfterWrite += Item_AfterWrite;
+            events.BeforeAutoSave += Item_BeforeAutoSave;
+            events.PropertyChange += Item_PropertyChange;
+            events.BeforeDelete += Item_BeforeDelete;
+            events.Unload += Item_Unload;
+            events.Close += Item_Close;
+            if (_inspector != null)
+            {
+                ((InspectorEvents_10_Event)_inspector).Activate += Inspector_Activate;
+                ((InspectorEvents_10_Event)_inspector).Close += Inspector_Close;
+            }
+
+            if (createAppointmentControl)
+            {
+                lock (_lockAppointmentControl)
+                {
+                    _atControl = new AppointmentControl(new AppointmentControlModel(Substitutes.Instance, _at));
+                    _customTaskPane = Globals.ThisAddIn.CustomTaskPanes.Add(_atControl, "WelriBex", owner);
+                    _customTaskPane.Width = AppSettingsClass.AppointmentControlWidth;
+                    _customTaskPane.Control.SizeChanged += Control_SizeChanged;
+                    ChangeVisibility(true);
+                }
+
+                _timerSave = new System.Windows.Forms.Timer { Interval = AppSettingsClass.AutoSaveInterval * 1000 };
+                _timerSave.Tick += TimerSave_Tick;
+                _timerSave.Enabled = true;
+                _timerAppointmentControl = new System.Windows.Forms.Timer { Interval = AppSettingsClass.AutoSaveInterval * 2000 };
+                _timerAppointmentControl.Tick += TimerAppointmentControl_Tick;
+                _timerAppointmentControl.Enabled = true;
+            }
+
+            IsInitialized = true;
+        }
+
+        /// <summary>
+        /// Saves a dirty pane, then unwires everything the constructor wired and removes the task pane;
+        /// with removeFromList the manager also leaves OlevManagers.
+        /// </summary>
+        internal void ReleaseOlev(bool removeFromList = true)
+        {
+            Utils.LogMethodName($" - {this}");
+            IsInitialized = false;
+            try
+            {
+                if (Model != null && Model.IsDirty && !IsSaving && _at.CanAccessProperty())
+                    UpdateAppointment(_at, _atControl);
+
+                foreach (var timer in new[] { _timerSave, _timerAppointmentControl })
+                {
+                    if (timer == null) continue;
+                    timer.Enabled = false;
+                    timer.Dispose();
+                }
+                if (_timerSave != null) _timerSave.Tick -= TimerSave_Tick;
+                if (_timerAppointmentControl != null) _timerAppointmentControl.Tick -= TimerAppointmentControl_Tick;
+                _timerSave = _timerAppointmentControl = null;
+
+                var events = (ItemEvents_10_Event)_at;
+                events.Write -= Item_Write;
+                events.AfterWrite -= Item_AfterWrite;
+                events.BeforeAutoSave -= Item_BeforeAutoSave;
+                events.PropertyChange -= Item_PropertyChange;
+                events.BeforeDelete -= Item_BeforeDelete;
+                events.Unload -= Item_Unload;
+                events.Close -= Item_Close;
+                if (_inspector != null)
+                {
+                    ((InspectorEvents_10_Event)_inspector).Activate -= Inspector_Activate;
+                    ((InspectorEvents_10_Event)_inspector).Close -= Inspector_Close;
+                }
+
+                if (_customTaskPane != null)
+                {
+                    _customTaskPane.Control.SizeChanged -= Control_SizeChanged;
+                    Globals.ThisAddIn.CustomTaskPanes.Remove(_customTaskPane);
+                    _customTaskPane = null;
+                }
+                if (_atControl != null)
+                {
+                    DisposeAppointmentControl();
+                    _atControl = null;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "ReleaseOlev");
+            }
+            finally
+            {
+                if (removeFromList) OlevManagers?.Remove(this);
+            }
         }
 
         private void Item_Write(ref bool cancel)

@@ -79,17 +79,6 @@ namespace WelriBex
 				if (File.Exists(AppSettingsClass.AppDataPath + @"\Logs\raw.log"))
 					File.Delete(AppSettingsClass.AppDataPath + @"\Logs\raw.log");
 
-				string ipAddress;
-				using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, 0))
-				{
-					// Connecting a UDP socket sends no packet; it only makes the OS choose the
-					// outgoing interface, so LocalEndPoint gives the local IPv4 address that is
-					// logged with every event from the main logger.
-					socket.Connect("8.8.8.8", 65530);
-					var endPoint = socket.LocalEndPoint as IPEndPoint;
-					ipAddress = endPoint.Address.ToString();
-				}
-
 				// The raw logger is always Verbose and covers the time before the configuration is
 				// read. The level switch does not affect it.
 				Log.Logger = new LoggerConfiguration()
@@ -153,6 +142,17 @@ namespace WelriBex
 							   .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
 							   .AddJsonFile($"appsettings.{AppSettingsClass.EnvironmentName}.json", optional: true, reloadOnChange: true)
 							   .Build();
+
+				string ipAddress;
+				using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, 0))
+				{
+					// Connecting a UDP socket sends no packet; it only makes the OS choose the
+					// outgoing interface, so LocalEndPoint gives the local IPv4 address that is
+					// logged with every event from the main logger.
+					socket.Connect(configuration["AppSettings:IpAddressProbe"] ?? "8.8.8.8", 65530);
+					var endPoint = socket.LocalEndPoint as IPEndPoint;
+					ipAddress = endPoint.Address.ToString();
+				}
 
 				// Parsing ignores case. An unknown level name throws and ends startup in the outer
 				// catch.
@@ -461,6 +461,62 @@ namespace WelriBex
 		private void ThisAddIn_Shutdown(object sender, EventArgs e)
 		{
 			Utils.LogMethodName("");
+		}
+
+		/// <summary>
+		/// Wires the add-in to Outlook: new inspectors, each explorer's selection and clipboard, and per
+		/// store the calendar's items (unless excluded) and the Deleted Items folder. The collections are
+		/// held in fields so their events stay alive.
+		/// </summary>
+		private void SubscribeToEvents()
+		{
+			Utils.LogMethodName("");
+			_ns = Application.GetNamespace("MAPI");
+			_inspectors = Application.Inspectors;
+			_inspectors.NewInspector += Inspectors_NewInspector;
+
+			_explorers = Application.Explorers;
+			foreach (Outlook.Explorer explorer in _explorers)
+			{
+				_explorerList.Add(explorer);
+				explorer.SelectionChange += Explorer_SelectionChange;
+				explorer.BeforeItemCopy += Explorer_BeforeItemCopy;
+				explorer.BeforeItemPaste += Explorer_BeforeItemPaste;
+				explorer.BeforeViewSwitch += Explorer_BeforeViewSwitch;
+				explorer.BeforeFolderSwitch += Explorer_BeforeFolderSwitch;
+				explorer.ViewSwitch += Explorer_ViewSwitch;
+				explorer.FolderSwitch += Explorer_FolderSwitch;
+			}
+
+			_storeList = new List<Outlook.Store>();
+			CalendarFolderList = new List<Outlook.MAPIFolder>();
+			DeletedFolderList = new List<Outlook.MAPIFolder>();
+			ItemsList = new List<Outlook.Items>();
+			foreach (Outlook.Store store in _ns.Stores)
+			{
+				_storeList.Add(store);
+				var calendar = store.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar);
+				if (!Utils.IsExcludedFolder(calendar, AppSettingsClass.ExcludedCalendar))
+				{
+					CalendarFolderList.Add(calendar);
+					_calItems = calendar.Items;
+					ItemsList.Add(_calItems);
+					_calItems.ItemAdd += Appointments_ItemAdd;
+					_calItems.ItemChange += Appointments_ItemChange;
+					_calItems.ItemRemove += Appointments_ItemRemove;
+					foreach (var at in _calItems.OfType<Outlook.AppointmentItem>())
+						((Outlook.ItemEvents_10_Event)at).Write += At_Write;
+				}
+
+				var deleted = store.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderDeletedItems);
+				DeletedFolderList.Add(deleted);
+				_deletedItems = deleted.Items;
+				ItemsList.Add(_deletedItems);
+				_deletedItems.ItemAdd += DelFolder_ItemAdd;
+				_deletedItems.ItemChange += DelFolder_ItemChange;
+			}
+
+			Gateway.HealthChanged += Gateway_HealthChanged;
 		}
 
 		private void At_Write(ref bool Cancel)

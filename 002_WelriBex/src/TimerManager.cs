@@ -44,6 +44,9 @@ namespace WelriBex
             _timerRefreshSettings.Enabled = true;
 
             _timerRetryQueuedRequests = new Timer(WelriBexShared.AppSettingsClass.RetryQueuedRequestsInterval * 1000); //ms
+            _timerRetryQueuedRequests.Elapsed += TimerRetryQueuedRequests_Elapsed;
+            _timerRetryQueuedRequests.AutoReset = true;
+            _timerRetryQueuedRequests.Enabled = true;
 
             _timerRefreshAppointmentsFromServer =
                 new Timer(WelriBexShared.AppSettingsClass.RefreshAppointmentsFromServerInterval * 1000); //ms
@@ -1021,7 +1024,7 @@ namespace WelriBex
             
             if (_timerRetryQueuedRequests != null)
             {
-                _timerRetryQueuedRequests.Elapsed -= TimerRefreshAppointmentsFromServer_Elapsed;
+                _timerRetryQueuedRequests.Elapsed -= TimerRetryQueuedRequests_Elapsed;
                 _timerRetryQueuedRequests.Enabled = false;
                 _timerRetryQueuedRequests.Close();
                 _timerRetryQueuedRequests.Dispose();
