@@ -114,12 +114,25 @@ namespace Microsoft.Office.Interop.Outlook
 			_uiThread = Thread.CurrentThread.ManagedThreadId;
 		}
 
-		internal static void Raise(Action raise)
+		/// <summary>
+		/// Calls each handler in turn; what one throws stays with the add-in (COM hands Outlook an error
+		/// code), so the others still run. Returns the arguments, with what handlers set through ref.
+		/// </summary>
+		internal static object[] Raise(Delegate handlers, params object[] args)
 		{
+			void RaiseAll()
+			{
+				foreach (var handler in handlers?.GetInvocationList() ?? new Delegate[0])
+				{
+					try { handler.DynamicInvoke(args); }
+					catch (System.Reflection.TargetInvocationException ex) { Console.Error.WriteLine($"{handler.Method.Name}: {ex.InnerException}"); }
+				}
+			}
 			if (_ui == null || Thread.CurrentThread.ManagedThreadId == _uiThread)
-				raise();
+				RaiseAll();
 			else
-				_ui.Send(_ => raise(), null);
+				_ui.Send(_ => RaiseAll(), null);
+			return args;
 		}
 	}
 
@@ -278,15 +291,15 @@ namespace Microsoft.Office.Interop.Outlook
 		internal void Added(object item)
 		{
 			List.Add(item);
-			Application.Raise(() => ItemAdd?.Invoke(item));
+			Application.Raise(ItemAdd, item);
 		}
 
-		internal void Changed(object item) => Application.Raise(() => ItemChange?.Invoke(item));
+		internal void Changed(object item) => Application.Raise(ItemChange, item);
 
 		internal void Removed(object item)
 		{
 			List.Remove(item);
-			Application.Raise(() => ItemRemove?.Invoke());
+			Application.Raise(ItemRemove);
 		}
 	}
 
@@ -342,7 +355,7 @@ namespace Microsoft.Office.Interop.Outlook
 			Alive();
 			_values[name] = value;
 			_saved = false;
-			Application.Raise(() => PropertyChange?.Invoke(name));
+			Application.Raise(PropertyChange, name);
 		}
 
 		internal void Load(string name, object value) => _values[name] = value;
@@ -351,23 +364,19 @@ namespace Microsoft.Office.Interop.Outlook
 		public void Save()
 		{
 			Alive();
-			bool cancel = false;
-			Application.Raise(() => Write?.Invoke(ref cancel));
-			if (cancel) return;
+			if ((bool)Application.Raise(Write, false)[0]) return;
 			_values["LastModificationTime"] = DateTime.Now;
 			_saved = true;
 			if (!IsStored) Folder?.Items.Added(this);
 			else Folder.Items.Changed(this);
-			Application.Raise(() => AfterWrite?.Invoke());
+			Application.Raise(AfterWrite);
 		}
 
 		/// <summary>BeforeDelete may cancel; the item then moves to its store's Deleted Items, and this reference goes stale.</summary>
 		public void Delete()
 		{
 			Alive();
-			bool cancel = false;
-			Application.Raise(() => BeforeDelete?.Invoke(this, ref cancel));
-			if (cancel) return;
+			if ((bool)Application.Raise(BeforeDelete, this, false)[1]) return;
 			var folder = Folder;
 			IsDeleted = true;
 			folder?.Items.Removed(this);
@@ -376,17 +385,11 @@ namespace Microsoft.Office.Interop.Outlook
 		}
 
 		/// <summary>What an Inspector's closing raises on its item.</summary>
-		internal void RaiseClose(ref bool cancel)
+		internal bool RaiseClose()
 		{
-			bool c = cancel;
-			Application.Raise(() => { _close?.Invoke(ref c); Unload?.Invoke(); });
-			cancel = c;
-		}
-
-		internal void RaiseBeforeAutoSave()
-		{
-			bool cancel = false;
-			Application.Raise(() => BeforeAutoSave?.Invoke(ref cancel));
+			var cancel = (bool)Application.Raise(_close, false)[0];
+			if (!cancel) Application.Raise(Unload);
+			return cancel;
 		}
 
 		/// <summary>A moved item keeps its identity; a pasted copy gets one of its own.</summary>
@@ -637,15 +640,13 @@ namespace Microsoft.Office.Interop.Outlook
 		{
 			Selection.List.Clear();
 			Selection.List.AddRange(items);
-			Application.Raise(() => SelectionChange?.Invoke());
+			Application.Raise(SelectionChange);
 		}
 
 		/// <summary>Ctrl+C: BeforeItemCopy may cancel; the selection goes to the clipboard.</summary>
 		public void Copy()
 		{
-			bool cancel = false;
-			Application.Raise(() => BeforeItemCopy?.Invoke(ref cancel));
-			if (!cancel) _clipboard = Selection.ToArray();
+			if (!(bool)Application.Raise(BeforeItemCopy, false)[0]) _clipboard = Selection.ToArray();
 		}
 
 		/// <summary>Ctrl+V: BeforeItemPaste gets the copied selection and may cancel; copies are then saved to the folder.</summary>
@@ -654,10 +655,7 @@ namespace Microsoft.Office.Interop.Outlook
 			if (_clipboard == null) return;
 			var content = new Selection();
 			content.List.AddRange(_clipboard);
-			object clipboard = content;
-			bool cancel = false;
-			Application.Raise(() => BeforeItemPaste?.Invoke(ref clipboard, CurrentFolder, ref cancel));
-			if (cancel) return;
+			if ((bool)Application.Raise(BeforeItemPaste, content, CurrentFolder, false)[2]) return;
 			foreach (OutlookItem item in content)
 				if (!item.IsDeleted) item.CopyTo(CurrentFolder, false).Save();
 		}
@@ -671,7 +669,7 @@ namespace Microsoft.Office.Interop.Outlook
 		{
 			var inspector = new Inspector(this, item);
 			List.Add(inspector);
-			Application.Raise(() => NewInspector?.Invoke(inspector));
+			Application.Raise(NewInspector, inspector);
 			return inspector;
 		}
 
@@ -696,21 +694,19 @@ namespace Microsoft.Office.Interop.Outlook
 		public event InspectorEvents_10_ActivateEventHandler Activate;
 		event InspectorEvents_10_CloseEventHandler InspectorEvents_10_Event.Close { add => _close += value; remove => _close -= value; }
 
-		public void Display() => Application.Raise(() => Activate?.Invoke());
+		public void Display() => Application.Raise(Activate);
 
 		/// <summary>The item's Close may cancel; then the item unloads and the Inspector's Close follows.</summary>
 		public void Close(OlInspectorClose saveMode)
 		{
 			var item = (OutlookItem)CurrentItem;
-			bool cancel = false;
 			if (!item.IsDeleted)
 			{
 				if (saveMode == OlInspectorClose.olSave) item.Save();
-				item.RaiseClose(ref cancel);
+				if (item.RaiseClose()) return;
 			}
-			if (cancel) return;
 			_owner.Closed(this);
-			Application.Raise(() => _close?.Invoke());
+			Application.Raise(_close);
 		}
 	}
 
