@@ -481,11 +481,11 @@ namespace WelriBex
                         calendarItem.ReleaseComObject();
                     }
 
-                    Marshal.ReleaseComObject(folderCalendar);
-                    Marshal.ReleaseComObject(store);
+                    folderCalendar.ReleaseComObject();
+                    store.ReleaseComObject();
                 }
 
-                Marshal.ReleaseComObject(ns);
+                ns.ReleaseComObject();
                 Log.Information($"{cnt} appointments (from server) were refreshed");
             }
             catch (Exception ex)
@@ -592,8 +592,8 @@ namespace WelriBex
                         calendarItem.ReleaseComObject();
                     }
 
-                    Marshal.ReleaseComObject(folderCalendar);
-                    Marshal.ReleaseComObject(store);
+                    folderCalendar.ReleaseComObject();
+                    store.ReleaseComObject();
                 }
 
                 Log.Information($"{cnt} appointments were refreshed");
@@ -606,8 +606,8 @@ namespace WelriBex
             {
                 OlevManager.IsSaving = false;
 
-                if (folderCalendar != null) Marshal.ReleaseComObject(folderCalendar);
-                if (ns != null) Marshal.ReleaseComObject(ns);
+                if (folderCalendar != null) folderCalendar.ReleaseComObject();
+                if (ns != null) ns.ReleaseComObject();
             }
         }
 
@@ -713,15 +713,15 @@ namespace WelriBex
                         }
                     }
 
-                    Marshal.ReleaseComObject(folderCalendar);
+                    folderCalendar.ReleaseComObject();
                     // The field is cleared after release so the finally block does not release the
                     // same folder twice.
                     folderCalendar = null;
 
-                    Marshal.ReleaseComObject(store);
+                    store.ReleaseComObject();
                 }
 
-                Marshal.ReleaseComObject(ns);
+                ns.ReleaseComObject();
                 ns = null;
 
                 Log.Information($"{cnt} recurring appointments were refreshed");
@@ -732,8 +732,8 @@ namespace WelriBex
             }
             finally
             {
-                if (folderCalendar != null) Marshal.ReleaseComObject(folderCalendar);
-                if (ns != null) Marshal.ReleaseComObject(ns);
+                if (folderCalendar != null) folderCalendar.ReleaseComObject();
+                if (ns != null) ns.ReleaseComObject();
             }
         }
 
@@ -986,7 +986,7 @@ namespace WelriBex
             }
             finally
             {
-                Marshal.ReleaseComObject(recipient);
+                recipient.ReleaseComObject();
             }
 
             return "";

@@ -184,7 +184,7 @@ namespace WelriBex.UI
 
                     // Each default folder is released as soon as its subtree is built, so no COM
                     // reference is held across stores.
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(cFolder);
+                    cFolder.ReleaseComObject();
 
                     //Contact Node
 
@@ -196,8 +196,8 @@ namespace WelriBex.UI
 
                     FillTree(oNode, cFolder, AppSettingsClass.ExcludedContact);
 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(cFolder);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(store);
+                    cFolder.ReleaseComObject();
+                    store.ReleaseComObject();
                 }
 
                 // The trees are expanded while updates are still suspended, so they are drawn only
@@ -214,8 +214,8 @@ namespace WelriBex.UI
             }
             finally
             {
-                if (ns != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
-                if (cFolder != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(cFolder);
+                if (ns != null) ns.ReleaseComObject();
+                if (cFolder != null) cFolder.ReleaseComObject();
             }
         }
 
@@ -240,7 +240,7 @@ namespace WelriBex.UI
                 Log.Debug("Folder child added to tree: " + subFolder.FullFolderPath);
                 FillTree(parent, subFolder, excludedList);
 
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(subFolder);
+                subFolder.ReleaseComObject();
             }
         }
 
