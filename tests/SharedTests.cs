@@ -232,6 +232,7 @@ namespace WelriBex.Tests
 		[Fact]
 		public void RequestWithoutConnection_IsQueued_AndSentOnceTheServerIsUp()
 		{
+			Directory.CreateDirectory(AppSettingsClass.AppDataPath);
 			foreach (var file in Directory.GetFiles(AppSettingsClass.AppDataPath, "QueuedRequests*.txt")) File.Delete(file);
 			using (new TestServer()) Activate();
 			var port = TestServer.FreePort();
