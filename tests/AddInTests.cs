@@ -18,9 +18,6 @@ namespace WelriBex.Tests
 	{
 		public AddInTests() => AddIn.ResetSettings();
 
-		private static AppointmentControl Pane() =>
-			(AppointmentControl)Globals.ThisAddIn.CustomTaskPanes.Single(x => x.Visible).Control;
-
 		/// <summary>The Explorer window of the host stand-in, with the pane selected appointments show in.</summary>
 		private static Form ShowExplorer(Application app, string subject)
 		{
@@ -29,9 +26,6 @@ namespace WelriBex.Tests
 			app.ActiveExplorer().Select(app.Appointment(subject));
 			return window;
 		}
-
-		private static void Click(Control control) =>
-			typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
 
 		private static int ServerCode(AppointmentItem at) => Gateway.Instance.Event(new Event { Id = at.GlobalAppointmentID.GuidFromOutlookID() }).code;
 
@@ -73,7 +67,7 @@ namespace WelriBex.Tests
 			using (var server = new TestServer())
 			using (ShowExplorer(AddIn.Start(server), "Customer visit"))
 			{
-				var pane = Pane();
+				var pane = AddIn.Pane();
 
 				Assert.Equal("Customer visit", pane.Find<Label>("labelSubject").Text);
 				Assert.Equal(new[] { "Ben Carter", "Clara Diaz" }, pane.Find<ComboBox>("comboBoxAvailableSubs").Items.Cast<string>());
@@ -89,12 +83,12 @@ namespace WelriBex.Tests
 				var app = AddIn.Start(server);
 				var at = app.Appointment("Customer visit");
 				var inspector = at.GetInspector(app);
-				var pane = Pane();
+				var pane = AddIn.Pane();
 				pane.Find<ComboBox>("comboBoxLeadTime").SelectedIndex = 2;
 				pane.Find<ComboBox>("comboBoxAvailableSubs").SelectedItem = "Clara Diaz";
 				pane.Find<DateTimePicker>("dateTimePickerStart").Value = at.Start.AddMinutes(-30);
 				pane.Find<DateTimePicker>("dateTimePickerEnd").Value = at.Start.AddMinutes(20);
-				Click(pane.Find<Button>("buttonAddSub"));
+				AddIn.Click(pane.Find<Button>("buttonAddSub"));
 
 				inspector.Close(OlInspectorClose.olSave);
 
@@ -216,7 +210,7 @@ namespace WelriBex.Tests
 
 				Assert.Equal(Strings.Active, ribbon.ButtonT_GetLabel(control));
 				Assert.Same(ResourceContainer.Instance.ImageActive, ribbon.ButtonT_GetImage(control));
-				Pane().Find<CheckBox>("checkBoxActiveForThis").Checked = false;
+				AddIn.Pane().Find<CheckBox>("checkBoxActiveForThis").Checked = false;
 				Assert.Equal(Strings.Inactive, ribbon.ButtonT_GetLabel(control));
 				server.Dispose();
 				Gateway.Instance.HealthReadiness();
@@ -241,10 +235,10 @@ namespace WelriBex.Tests
 			{
 				Gateway.IsActivated = false;
 				form.Find<TextBox>("textBoxActivationCode").Text = "WB-WRONG";
-				Click(form.Find<Button>("buttonActivate"));
+				AddIn.Click(form.Find<Button>("buttonActivate"));
 				var error = form.Find<Label>("labelActivationCodeError").Text;
 				form.Find<TextBox>("textBoxActivationCode").Text = AddIn.ActivationCode;
-				Click(form.Find<Button>("buttonActivate"));
+				AddIn.Click(form.Find<Button>("buttonActivate"));
 
 				Assert.Equal(Strings.ActivationCodeErrorText, error);
 				Assert.Equal(Strings.ActivationCodeSuccessText, form.Find<Label>("labelActivationCodeError").Text);

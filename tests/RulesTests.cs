@@ -19,11 +19,6 @@ namespace WelriBex.Tests
 		private static SubstituteTime Sub(double fromHours, double toHours) =>
 			new SubstituteTime { substitute_option_id = 11, full_name = "Ben Carter", start_time = Ten.AddHours(fromHours), end_time = Ten.AddHours(toHours) };
 
-		private static AppointmentControl Pane() => (AppointmentControl)Globals.ThisAddIn.CustomTaskPanes.Single(x => x.Visible).Control;
-
-		private static void Click(Control control) =>
-			typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
-
 		[Fact]
 		public void InvalidSubstitutes_ClearTheWholeList_OfTheEventOrOfEachException()
 		{
@@ -76,13 +71,13 @@ namespace WelriBex.Tests
 				var app = AddIn.Start(server);
 				var at = app.NewAppointment("Audit", Ten);
 				at.GetInspector(app);
-				var pane = Pane();
+				var pane = AddIn.Pane();
 				var list = pane.Find<ListBox>("listBoxAddedSubs");
 				int Add(double from, double to)
 				{
 					pane.Find<DateTimePicker>("dateTimePickerStart").Value = Ten.AddHours(from);
 					pane.Find<DateTimePicker>("dateTimePickerEnd").Value = Ten.AddHours(to);
-					Click(pane.Find<Button>("buttonAddSub"));
+					AddIn.Click(pane.Find<Button>("buttonAddSub"));
 					return list.Items.Count;
 				}
 
@@ -110,7 +105,7 @@ namespace WelriBex.Tests
 				at.Start = Ten.AddHours(2);
 
 				Assert.Empty(at.GetEvent().Substitutes);
-				Assert.Empty(Pane().Find<ListBox>("listBoxAddedSubs").Items);
+				Assert.Empty(AddIn.Pane().Find<ListBox>("listBoxAddedSubs").Items);
 			}
 		}
 

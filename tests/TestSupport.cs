@@ -110,6 +110,13 @@ namespace WelriBex.Tests
 			return at;
 		}
 
+		/// <summary>The task pane the add-in shows for the selected or opened appointment.</summary>
+		public static AppointmentControl Pane() => (AppointmentControl)Globals.ThisAddIn.CustomTaskPanes.Single(x => x.Visible).Control;
+
+		/// <summary>A click, whether or not the control is on screen.</summary>
+		public static void Click(Control control) =>
+			typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
+
 		public static T Find<T>(this Control control, string name) where T : Control => (T)control.Controls.Find(name, true).Single();
 	}
 }
