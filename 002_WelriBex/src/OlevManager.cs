@@ -555,11 +555,12 @@ namespace WelriBex
             _explorer = owner as Explorer;
             _calendar = (at.Parent as MAPIFolder) ?? ((at.Parent as AppointmentItem)?.Parent as MAPIFolder);
             if (_inspector != null) _ribbons = Globals.Ribbons[_inspector];
-            if (_explorer != null) _ribbons = Globals.Ribbons[_explorer];
-
             if (_explorer != null)
+            {
+                _ribbons = Globals.Ribbons[_explorer];
                 foreach (var other in OlevManagers.Where(x => x._explorer == _explorer).ToList())
                     other.ReleaseOlev(true);
+            }
 
             var events = (ItemEvents_10_Event)_at;
             events.Write += Item_Write;
@@ -610,15 +611,18 @@ namespace WelriBex
                 if (Model != null && Model.IsDirty && !IsSaving && _at.CanAccessProperty())
                     UpdateAppointment(_at, _atControl);
 
-                foreach (var timer in new[] { _timerSave, _timerAppointmentControl })
+                if (_timerSave != null)
                 {
-                    if (timer == null) continue;
-                    timer.Enabled = false;
-                    timer.Dispose();
+                    _timerSave.Tick -= TimerSave_Tick;
+                    _timerSave.Dispose();
+                    _timerSave = null;
                 }
-                if (_timerSave != null) _timerSave.Tick -= TimerSave_Tick;
-                if (_timerAppointmentControl != null) _timerAppointmentControl.Tick -= TimerAppointmentControl_Tick;
-                _timerSave = _timerAppointmentControl = null;
+                if (_timerAppointmentControl != null)
+                {
+                    _timerAppointmentControl.Tick -= TimerAppointmentControl_Tick;
+                    _timerAppointmentControl.Dispose();
+                    _timerAppointmentControl = null;
+                }
 
                 var events = (ItemEvents_10_Event)_at;
                 events.Write -= Item_Write;

@@ -92,7 +92,7 @@ namespace Microsoft.Office.Interop.Outlook
 
 		public Application()
 		{
-			Session = new NameSpace(this);
+			Session = new NameSpace();
 			Explorers = new Explorers();
 			Inspectors = new Inspectors();
 		}
@@ -101,7 +101,6 @@ namespace Microsoft.Office.Interop.Outlook
 		public Explorers Explorers { get; }
 		public Inspectors Inspectors { get; }
 		public Core.LanguageSettings LanguageSettings { get; } = new Core.LanguageSettings();
-		public string Version => "16.0.0.0";
 
 		public NameSpace GetNamespace(string type) => Session;
 		public Explorer ActiveExplorer() => Explorers.Count > 0 ? Explorers[1] : null;
@@ -138,9 +137,8 @@ namespace Microsoft.Office.Interop.Outlook
 
 	public class NameSpace
 	{
-		internal NameSpace(Application application) { Application = application; }
+		internal NameSpace() { }
 
-		public Application Application { get; }
 		public Stores Stores { get; } = new Stores();
 		/// <summary>The address book that Recipient.Resolve looks names and addresses up in.</summary>
 		public List<AddressEntry> Directory { get; } = new List<AddressEntry>();
@@ -187,7 +185,6 @@ namespace Microsoft.Office.Interop.Outlook
 		internal MAPIFolder Root { get; }
 		public string DisplayName { get; }
 		public string StoreID { get; }
-		public MAPIFolder GetRootFolder() => Root;
 		public MAPIFolder GetDefaultFolder(OlDefaultFolders folder) => _defaults[folder];
 	}
 
@@ -247,11 +244,10 @@ namespace Microsoft.Office.Interop.Outlook
 			return itemType == OlItemType.olContactItem ? new ContactItem(_folder) : (object)new AppointmentItem(_folder);
 		}
 
-		public void Sort(string property, bool descending = false)
+		public void Sort(string property)
 		{
 			var name = property.Trim('[', ']');
 			var sorted = List.OrderBy(x => PropertyOf(x, name)).ToList();
-			if (descending) sorted.Reverse();
 			List.Clear();
 			List.AddRange(sorted);
 		}
@@ -421,7 +417,6 @@ namespace Microsoft.Office.Interop.Outlook
 
 		public string GlobalAppointmentID => Get<string>();
 		public string Location { get => Get<string>(); set => Set(value); }
-		public string Body { get => Get<string>(); set => Set(value); }
 		public string Organizer { get => Get<string>(); set => Set(value); }
 		public bool AllDayEvent { get => Get<bool>(); set => Set(value); }
 		public OlMeetingStatus MeetingStatus { get => Get<OlMeetingStatus>(); set => Set(value); }
@@ -457,23 +452,18 @@ namespace Microsoft.Office.Interop.Outlook
 			return Pattern;
 		}
 
-		public void ClearRecurrencePattern()
-		{
-			Pattern = null;
-			Load("RecurrenceState", OlRecurrenceState.olApptNotRecurring);
-		}
-
 		/// <summary>Opens the item in an Inspector, raising Inspectors.NewInspector.</summary>
 		public Inspector GetInspector(Application application) => application.Inspectors.Open(this);
 
-		internal AppointmentItem Occurrence(DateTime start, OlRecurrenceState state)
+		/// <summary>A moved occurrence of this series, as its Exception holds it.</summary>
+		internal AppointmentItem Occurrence(DateTime start)
 		{
 			var item = new AppointmentItem(this);
 			foreach (var name in new[] { "Subject", "Location", "Organizer", "MeetingStatus", "ResponseStatus", "AllDayEvent", "GlobalAppointmentID" })
 				item.Load(name, GetType().GetProperty(name).GetValue(this));
 			item.Load("Start", start);
 			item.Load("End", start + (End - Start));
-			item.Load("RecurrenceState", state);
+			item.Load("RecurrenceState", OlRecurrenceState.olApptException);
 			return item;
 		}
 	}
@@ -504,28 +494,14 @@ namespace Microsoft.Office.Interop.Outlook
 				Occurrences = (int)((value.Date - PatternStartDate).TotalDays / StepDays) + 1;
 			}
 		}
-		public DateTime StartTime => _master.Start;
-		public DateTime EndTime => _master.End;
-		public int Duration => _master.Duration;
 		public Exceptions Exceptions { get; }
 
 		private int StepDays => Interval * (RecurrenceType == OlRecurrenceType.olRecursWeekly ? 7 : 1);
 
-		/// <summary>The occurrence on that day, or the exception that replaced it.</summary>
-		public AppointmentItem GetOccurrence(DateTime startDate)
-		{
-			var ex = Exceptions.FirstOrDefault(x => x.OriginalDate.Date == startDate.Date);
-			if (ex != null) return ex.AppointmentItem;
-			var days = (startDate.Date - PatternStartDate).TotalDays;
-			if (days < 0 || days % StepDays != 0 || startDate.Date > PatternEndDate)
-				throw new COMException("You changed one of the recurrences of this item, and this instance no longer exists.");
-			return _master.Occurrence(startDate.Date + _master.Start.TimeOfDay, OlRecurrenceState.olApptOccurrence);
-		}
-
 		/// <summary>Deletes one occurrence or moves it to another start, as a user does in the calendar.</summary>
 		public Exception AddException(DateTime originalDate, DateTime? newStart)
 		{
-			var item = newStart == null ? null : _master.Occurrence(newStart.Value, OlRecurrenceState.olApptException);
+			var item = newStart == null ? null : _master.Occurrence(newStart.Value);
 			var ex = new Exception(originalDate.Date, item);
 			Exceptions.List.Add(ex);
 			return ex;
@@ -554,14 +530,11 @@ namespace Microsoft.Office.Interop.Outlook
 		internal ContactItem(object parent) : base(parent) { }
 
 		public string FullName { get => Get<string>(); set => Set(value); }
-		public string FirstName { get => Get<string>(); set => Set(value); }
-		public string LastName { get => Get<string>(); set => Set(value); }
 		public string CompanyName { get => Get<string>(); set => Set(value); }
 		public string Email1Address { get => Get<string>(); set => Set(value); }
 		public string Email1AddressType { get => Get<string>(); set => Set(value); }
 		public string Email1DisplayName { get => Get<string>(); set => Set(value); }
 		public string BusinessTelephoneNumber { get => Get<string>(); set => Set(value); }
-		public string MobileTelephoneNumber { get => Get<string>(); set => Set(value); }
 	}
 
 	public class UserProperties : OutlookCollection<UserProperty>
@@ -583,8 +556,6 @@ namespace Microsoft.Office.Interop.Outlook
 			if (!List.Contains(property)) List.Add(property);
 			return property;
 		}
-
-		public void Remove(int index) => List.RemoveAt(index - 1);
 	}
 
 	public class UserProperty
@@ -630,10 +601,6 @@ namespace Microsoft.Office.Interop.Outlook
 		public event ExplorerEvents_10_BeforeFolderSwitchEventHandler BeforeFolderSwitch;
 		public event ExplorerEvents_10_ViewSwitchEventHandler ViewSwitch;
 		public event ExplorerEvents_10_FolderSwitchEventHandler FolderSwitch;
-
-		public void ClearSelection() => Select();
-
-		public void AddToSelection(object item) => Select(Selection.Append(item).ToArray());
 
 		/// <summary>What a click in the calendar does: the selection becomes these items.</summary>
 		public void Select(params object[] items)

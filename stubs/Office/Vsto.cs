@@ -43,17 +43,14 @@ namespace Microsoft.Office.Tools
 	{
 		private bool _visible;
 
-		internal CustomTaskPane(UserControl control, string title, object window)
+		internal CustomTaskPane(UserControl control, object window)
 		{
 			Control = control;
-			Title = title;
 			Window = window;
 		}
 
 		public UserControl Control { get; }
-		public string Title { get; }
 		public object Window { get; }
-		public event EventHandler VisibleChanged;
 
 		/// <summary>A visible pane shows its control in the task pane area of its window.</summary>
 		public bool Visible
@@ -76,7 +73,6 @@ namespace Microsoft.Office.Tools
 						area.Controls.Remove(Control);
 					area.Visible = area.Controls.Count > 0;
 				}
-				VisibleChanged?.Invoke(this, EventArgs.Empty);
 			}
 		}
 
@@ -98,7 +94,7 @@ namespace Microsoft.Office.Tools
 	{
 		public CustomTaskPane Add(UserControl control, string title, object window)
 		{
-			var pane = new CustomTaskPane(control, title, window);
+			var pane = new CustomTaskPane(control, window);
 			base.Add(pane);
 			return pane;
 		}
