@@ -29,6 +29,13 @@ namespace WelriBex.Tests
 
 		private static int ServerCode(AppointmentItem at) => Gateway.Instance.Event(new Event { Id = at.GlobalAppointmentID.GuidFromOutlookID() }).code;
 
+		/// <summary>The server's copy of the appointment as it was sent.</summary>
+		private static JsonNode OnServer(AppointmentItem at)
+		{
+			var request = new RestRequest("events/" + at.GlobalAppointmentID.GuidFromOutlookID()).AddHeader("Authorization", "Bearer " + AppSettingsClass.ApiKey);
+			return JsonNode.Parse(new RestClient(AppSettingsClass.UriBase).Execute(request).Content)["data"];
+		}
+
 		[Fact]
 		public void StartUp_WithActivationCode_ReachesTheServerAndStoresTheKey()
 		{
@@ -88,13 +95,18 @@ namespace WelriBex.Tests
 				pane.Find<ComboBox>("comboBoxAvailableSubs").SelectedItem = "Clara Diaz";
 				pane.Find<DateTimePicker>("dateTimePickerStart").Value = at.Start.AddMinutes(-30);
 				pane.Find<DateTimePicker>("dateTimePickerEnd").Value = at.Start.AddMinutes(20);
+				// The pane's 10-second refresh, with the appointment's window unmoved
+				typeof(OlevManager).GetMethod("TimerAppointmentControl_Tick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(OlevManager.GetOlev(at, inspector), new object[] { null, EventArgs.Empty });
+				var dirty = pane.Model.IsDirty;
 				AddIn.Click(pane.Find<Button>("buttonAddSub"));
 
 				inspector.Close(OlInspectorClose.olSave);
 
 				var stored = at.GetEvent();
+				var sub = stored.Substitutes.Single();
+				Assert.True(dirty);
 				Assert.Equal(30, stored.lead_time);
-				Assert.Equal((12, at.Start.AddMinutes(-30)), (stored.Substitutes.Single().substitute_option_id, stored.Substitutes.Single().start_time));
+				Assert.Equal((12, at.Start.AddMinutes(-30), at.Start.AddMinutes(20)), (sub.substitute_option_id, sub.start_time, sub.end_time));
 				Assert.True(stored.IsWelriBexAppointment);
 				Assert.Empty(Globals.ThisAddIn.CustomTaskPanes);
 			}
@@ -117,21 +129,39 @@ namespace WelriBex.Tests
 		}
 
 		[Fact]
-		public void Sync_SendsChangedAppointments_AndAnOverlapIsSwitchedOff()
+		public void Sync_SendsChangedAppointmentsAndTheSeriesOnce_AndAnOverlapIsSwitchedOffWithAMessage()
 		{
 			using (var server = new TestServer())
 			{
 				var app = AddIn.Start(server);
+				AppSettingsClass.GracePeriodForSave = 0;
 				var first = app.NewAppointment("Workshop", DateTime.Today.AddDays(1).AddHours(15));
 				var second = app.NewAppointment("Call", DateTime.Today.AddDays(1).AddHours(15.5));
+				var tentative = app.NewAppointment("Budget talk", DateTime.Today.AddDays(2).AddHours(11));
+				tentative.MeetingStatus = OlMeetingStatus.olMeetingReceived;
+				tentative.ResponseStatus = OlResponseStatus.olResponseTentative;
+				tentative.Save();
+				var series = app.Appointment("Daily standup");
+				app.ActiveExplorer().Select(series);
+				series.Save();
 
-				TimerManager.RefreshAppointments();
+				var shown = AddIn.CloseMessageBoxes(() =>
+				{
+					TimerManager.RefreshRecurringAppointments();
+					TimerManager.RefreshAppointments();
+				});
+				var synced = series.GetEvent().SyncTime;
+				TimerManager.RefreshRecurringAppointments();
 
 				Assert.Equal(200, ServerCode(first));
+				Assert.Equal(200, ServerCode(tentative));
+				Assert.Equal(2, OnServer(series)["recurrence_pattern"]["Exceptions"].AsArray().Count);
+				Assert.Equal(synced, series.GetEvent().SyncTime);
 				Assert.True(first.GetEvent().SyncTime > first.CreationTime);
 				Assert.True(first.GetEvent().welribex_activated);
 				Assert.False(second.GetEvent().welribex_activated);
 				Assert.True(second.GetEvent().SyncSuspendedTime > DateTime.Now);
+				Assert.StartsWith(Strings.OverlappingMessage, shown.Single());
 			}
 		}
 

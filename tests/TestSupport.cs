@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -116,6 +117,26 @@ namespace WelriBex.Tests
 		/// <summary>A click, whether or not the control is on screen.</summary>
 		public static void Click(Control control) =>
 			typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
+
+		/// <summary>Runs the action, closing each message box it shows; the boxes' messages.</summary>
+		public static List<string> CloseMessageBoxes(System.Action action)
+		{
+			var messages = new List<string>();
+			using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+			{
+				timer.Tick += (sender, e) =>
+				{
+					foreach (var box in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name == "MessageBoxForm").ToList())
+					{
+						messages.Add((string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box));
+						box.Close();
+					}
+				};
+				timer.Start();
+				action();
+			}
+			return messages;
+		}
 
 		public static T Find<T>(this Control control, string name) where T : Control => (T)control.Controls.Find(name, true).Single();
 	}

@@ -413,14 +413,17 @@ namespace WelriBex
         {
             if (dateTimePickerStart.Value < Model.EffectiveStart || dateTimePickerStart.Value > Model.EffectiveEnd)
             {
+                Blink(dateTimePickerStart);
                 return false;
             }
             else if (dateTimePickerEnd.Value < Model.EffectiveStart || dateTimePickerEnd.Value > Model.EffectiveEnd)
             {
+                Blink(dateTimePickerEnd);
                 return false;
             }
             else if (dateTimePickerStart.Value >= dateTimePickerEnd.Value)
             {
+                Blink(dateTimePickerEnd);
                 return false;
             }
             else
@@ -430,10 +433,12 @@ namespace WelriBex
                 {
                     if (Model.mEvent.Substitutes[i].start_time >= Model.mEvent.Substitutes[i + 1].start_time)
                     {
+                        Blink(dateTimePickerStart);
                         return false;
                     }
                     else if (Model.mEvent.Substitutes[i].end_time > Model.mEvent.Substitutes[i + 1].start_time)
                     {
+                        Blink(dateTimePickerStart);
                         return false;
                     }
                 }

@@ -135,6 +135,7 @@ namespace WelriBex
                 EffectiveEnd = End.AddMinutes(mEvent.run_on_time);
 
                 UpdatePickerValues();
+                return EffectiveStart != EffectiveStart_old || EffectiveEnd != EffectiveEnd_old;
             }
             catch
             {

@@ -402,6 +402,7 @@ namespace WelriBex
                             olev._atControl.UpdateProperties("IsActiveForThis");
                         }
                         Log.Debug("Overlapping appointment detected by server! Appointment saved to Outlook but TBIsActiveForThis was set to false: " + at.Subject);
+                        MessageBox.Show(msg, Properties.Strings.MessageBoxCaption);
                     }
                     else if ((rxDto.code == 422) && (rxDto.message == "HTTP_VALIDATION_EXCEPTION"))
                     {

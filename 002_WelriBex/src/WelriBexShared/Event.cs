@@ -8,7 +8,8 @@ namespace WelriBexShared
 {
 	/// <summary>
 	/// An appointment as the WelriBex server knows it: the Outlook fields, the WelriBex values stored on
-	/// the item's user properties and, with loadX, the sync state (last sync, suspension, last sent copy).
+	/// the item's user properties and, with loadX, the recurrence pattern and the sync state (last sync,
+	/// suspension, last sent copy).
 	/// </summary>
 	public class Event
 	{
@@ -40,6 +41,7 @@ namespace WelriBexShared
 				SyncTime = at.GetUserProperty<DateTime?>(TBUserProperties.LastSyncTime);
 				SyncSuspendedTime = at.GetUserProperty<DateTime?>(TBUserProperties.SyncSuspendedUntil);
 				LastEvent = at.GetUserProperty<string>(TBUserProperties.LastEvent);
+				LoadRecurrencePattern(at);
 			}
 		}
 
@@ -63,14 +65,17 @@ namespace WelriBexShared
 		public DateTime? SyncSuspendedTime { get; set; }
 		public string LastEvent { get; set; }
 
-		/// <summary>Reads the series and its exceptions; false when Outlook cannot give the pattern yet.</summary>
+		/// <summary>
+		/// Reads the series and its exceptions, an empty pattern for a single appointment; false when Outlook
+		/// cannot give the pattern yet.
+		/// </summary>
 		public bool LoadRecurrencePattern(AppointmentItem at)
 		{
 			try
 			{
 				if (!at.IsRecurring || at.RecurrenceState != OlRecurrenceState.olApptMaster)
 				{
-					recurrence_pattern = null;
+					recurrence_pattern = at.IsRecurring ? null : new EventRecurrencePattern();
 					return true;
 				}
 				var pattern = at.GetRecurrencePattern();
