@@ -93,18 +93,28 @@ namespace WelriBex.Tests
 				var pane = AddIn.Pane();
 				pane.Find<ComboBox>("comboBoxLeadTime").SelectedIndex = 2;
 				pane.Find<ComboBox>("comboBoxAvailableSubs").SelectedItem = "Clara Diaz";
-				pane.Find<DateTimePicker>("dateTimePickerStart").Value = at.Start.AddMinutes(-30);
-				pane.Find<DateTimePicker>("dateTimePickerEnd").Value = at.Start.AddMinutes(20);
+				var start = pane.Find<DateTimePicker>("dateTimePickerStart");
+				var end = pane.Find<DateTimePicker>("dateTimePickerEnd");
+				start.Value = at.Start.AddMinutes(-30);
+				end.Value = at.Start.AddMinutes(20);
 				// The pane's 10-second refresh, with the appointment's window unmoved
 				typeof(OlevManager).GetMethod("TimerAppointmentControl_Tick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(OlevManager.GetOlev(at, inspector), new object[] { null, EventArgs.Empty });
 				var dirty = pane.Model.IsDirty;
 				AddIn.Click(pane.Find<Button>("buttonAddSub"));
+				foreach (var minutes in new[] { 30, 45 })
+				{
+					start.Value = at.Start.AddMinutes(minutes);
+					end.Value = at.Start.AddMinutes(minutes + 10);
+					AddIn.Click(pane.Find<Button>("buttonAddSub"));
+				}
+				var offered = (start.Value, end.Value);
 
 				inspector.Close(OlInspectorClose.olSave);
 
 				var stored = at.GetEvent();
-				var sub = stored.Substitutes.Single();
+				var sub = stored.Substitutes.First();
 				Assert.True(dirty);
+				Assert.Equal((at.Start.AddMinutes(20), at.Start.AddMinutes(30)), offered);
 				Assert.Equal(30, stored.lead_time);
 				Assert.Equal((12, at.Start.AddMinutes(-30), at.Start.AddMinutes(20)), (sub.substitute_option_id, sub.start_time, sub.end_time));
 				Assert.True(stored.IsWelriBexAppointment);

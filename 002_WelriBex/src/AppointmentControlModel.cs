@@ -169,6 +169,7 @@ namespace WelriBex
                 else if (mEvent.Substitutes[i].start_time > PickerStart)
                 {
                     PickerEnd = mEvent.Substitutes[i].start_time;
+                    break;
                 }
             }
         }
