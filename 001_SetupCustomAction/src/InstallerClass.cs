@@ -61,6 +61,7 @@ namespace SetupCustomAction
                 key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Weldevo\WelriBex", RegistryKeyPermissionCheck.ReadWriteSubTree);
                 if (key != null)
                     key.SetValue("InstalledDateTime", DateTime.Now.ToString("yyyy-MM-dd HH:mm"), RegistryValueKind.String);
+                key?.Close();
 
                 // Each part is checked for null before the indexer is read, so a missing context
                 // or parameter collection does not throw here.
@@ -70,7 +71,7 @@ namespace SetupCustomAction
                     LogToFile("Context.Parameters[\"ACTIVATIONCODE\"] = " + activationCode);
                 }
                 else
-                    Context.Parameters.Add("ACTIVATIONCODE", "");
+                    Context.Parameters["ACTIVATIONCODE"] = "";
             }
             catch (Exception ex)
             {
@@ -380,11 +381,12 @@ namespace SetupCustomAction
                     if (!String.IsNullOrEmpty(Context?.Parameters?["targetDir"]))
                     {
                         file = Path.Combine(Context.Parameters["targetDir"], x);
-                        if (File.Exists(file)) File.Delete(file);
+                        // A file that cannot be deleted, such as this loaded assembly, is left and the list goes on.
+                        if (File.Exists(file)) try { File.Delete(file); } catch { }
                     }
 
                     file = Path.Combine(@"C:\Program Files\Weldevo\WelriBex\", x);
-                    if (File.Exists(file)) File.Delete(file);
+                    if (File.Exists(file)) try { File.Delete(file); } catch { }
                 });
             }
             catch
