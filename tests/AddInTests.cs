@@ -29,12 +29,14 @@ namespace WelriBex.Tests
 
 		private static int ServerCode(AppointmentItem at) => Gateway.Instance.Event(new Event { Id = at.GlobalAppointmentID.GuidFromOutlookID() }).code;
 
-		/// <summary>The server's copy of the appointment as it was sent.</summary>
-		private static JsonNode OnServer(AppointmentItem at)
+		/// <summary>What the server holds for the user under the path, as it was sent.</summary>
+		private static JsonNode FromServer(string path)
 		{
-			var request = new RestRequest("events/" + at.GlobalAppointmentID.GuidFromOutlookID()).AddHeader("Authorization", "Bearer " + AppSettingsClass.ApiKey);
-			return JsonNode.Parse(new RestClient(AppSettingsClass.UriBase).Execute(request).Content)["data"];
+			var request = new RestRequest(path).AddHeader("Authorization", "Bearer " + AppSettingsClass.ApiKey);
+			return JsonNode.Parse(new RestClient(AppSettingsClass.UriBase).Execute(request).Content);
 		}
+
+		private static JsonNode OnServer(AppointmentItem at) => FromServer("events/" + at.GlobalAppointmentID.GuidFromOutlookID())["data"];
 
 		[Fact]
 		public void StartUp_WithActivationCode_ReachesTheServerAndStoresTheKey()
@@ -154,6 +156,7 @@ namespace WelriBex.Tests
 				var series = app.Appointment("Daily standup");
 				app.ActiveExplorer().Select(series);
 				series.Save();
+				OlevManager.AddOlev(app.ActiveExplorer(), second, false);
 
 				var shown = AddIn.CloseMessageBoxes(() =>
 				{
@@ -187,15 +190,18 @@ namespace WelriBex.Tests
 				meeting.ResponseStatus = OlResponseStatus.olResponseAccepted;
 				meeting.Save();
 				var single = app.NewAppointment("Lunch", DateTime.Today.AddDays(1).AddHours(12));
+				var selected = app.NewAppointment("Retro", DateTime.Today.AddDays(1).AddHours(16));
 				TimerManager.RefreshAppointments();
 				Assert.Equal((200, 200), (ServerCode(meeting), ServerCode(single)));
 
 				meeting.ResponseStatus = OlResponseStatus.olResponseDeclined;
 				meeting.Save();
 				TimerManager.RefreshAppointments();
+				app.ActiveExplorer().Select(selected);
 				single.Delete();
 
 				Assert.Equal((404, 404), (ServerCode(meeting), ServerCode(app.Session.Stores[1].GetDefaultFolder(OlDefaultFolders.olFolderDeletedItems).Items.OfType<AppointmentItem>().Single())));
+				Assert.Equal(200, ServerCode(selected));
 			}
 		}
 
@@ -223,14 +229,17 @@ namespace WelriBex.Tests
 			using (var server = new TestServer())
 			{
 				var app = AddIn.Start(server);
-				var contacts = app.Session.GetDefaultFolder(OlDefaultFolders.olFolderContacts).Items.OfType<ContactItem>().ToList();
+				var folder = app.Session.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
+				var contacts = folder.Items.OfType<ContactItem>().ToList();
+				((AppointmentItem)folder.Items.Add(OlItemType.olAppointmentItem)).Save();
 
 				TimerManager.ContactSync(app);
 				var marked = contacts.Select(x => x.GetUserProperty<string>(TBUserProperties.LastTbCompletionTime).ToDateTime()).ToList();
 				var changed = contacts.Select(x => x.LastModificationTime).ToList();
 				TimerManager.ContactSync(app);
 
-				Assert.Equal("ben.carter@welribex.example", contacts[0].Email1Address);
+				Assert.Equal("ben.carter@welribex.example", (string)FromServer("contacts").AsArray().Single(x => (string)x["full_name"] == "Ben Carter")["email"]);
+				Assert.StartsWith("/o=Weldevo", contacts[0].Email1Address);
 				Assert.All(marked, x => Assert.True(x > DateTime.Now));
 				Assert.Equal(changed, contacts.Select(x => x.LastModificationTime));
 			}
@@ -251,6 +260,9 @@ namespace WelriBex.Tests
 				Assert.Equal(Strings.Active, ribbon.ButtonT_GetLabel(control));
 				Assert.Same(ResourceContainer.Instance.ImageActive, ribbon.ButtonT_GetImage(control));
 				AddIn.Pane().Find<CheckBox>("checkBoxActiveForThis").Checked = false;
+				Assert.Equal(Strings.Inactive, ribbon.ButtonT_GetLabel(control));
+				var inspector = app.NewAppointment("Lunch", DateTime.Today.AddDays(3).AddHours(13)).GetInspector(app);
+				Assert.Equal(Strings.Active, ribbon.ButtonT_GetLabel(new RibbonControl(inspector)));
 				Assert.Equal(Strings.Inactive, ribbon.ButtonT_GetLabel(control));
 				server.Dispose();
 				Gateway.Instance.HealthReadiness();

@@ -58,9 +58,25 @@ namespace WelriBex.Tests
 			ev.Substitutes = new List<SubstituteTime> { Sub(-0.25, 0.25), Sub(0.5, 1) };
 			at.UpdateEvent(ev);
 			var gap = new AppointmentControlModel(new List<Substitute>(), at);
+			ev.Substitutes.Add(Sub(1, 2));
+			at.UpdateEvent(ev);
+			var pruned = new AppointmentControlModel(new List<Substitute>(), at);
 
 			Assert.Equal((Ten.AddMinutes(-15), Ten.AddMinutes(75)), (empty.PickerStart, empty.PickerEnd));
 			Assert.Equal((Ten.AddMinutes(15), Ten.AddMinutes(30)), (gap.PickerStart, gap.PickerEnd));
+			Assert.Empty(pruned.mEvent.Substitutes);
+			Assert.False(pruned.IsDirty);
+		}
+
+		[Fact]
+		public void Pane_OfAnActivatedAppointment_IsBuiltBeforeTheRibbonIsLoaded()
+		{
+			var at = Mailbox.Parse("{\"stores\":[{\"name\":\"Mailbox\"}]}").NewAppointment("Review", Ten);
+			at.UpdateEvent(new Event(at) { IsWelriBexAppointment = true, welribex_activated = true });
+			RibbonWelriBex.Instance = null;
+
+			using (var pane = new AppointmentControl(new AppointmentControlModel(new List<Substitute>(), at)))
+				Assert.True(pane.Find<CheckBox>("checkBoxActiveForThis").Checked);
 		}
 
 		[Fact]

@@ -289,8 +289,8 @@ namespace WelriBex
         {
             Model.mEvent.welribex_activated = checkBoxActiveForThis.Checked;
             UpdateProperties("IsActiveForThis", true);
-            // Instance is dereferenced without a null check here, unlike the line below.
-            RibbonWelriBex.Instance._isActiveForThis = checkBoxActiveForThis.Checked;
+            if (RibbonWelriBex.Instance != null)
+                RibbonWelriBex.Instance._isActiveForThis = checkBoxActiveForThis.Checked;
             RibbonWelriBex.Instance?.UpdateRibbon_IsActiveChanged(true);
         }
 

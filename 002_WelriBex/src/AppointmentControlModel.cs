@@ -95,7 +95,7 @@ namespace WelriBex
             UpdatePickerValues();
             // Loading an appointment, including dropping invalid substitutes, is not counted as a
             // user change.
-            IsDirty = false;
+            _isDirty = false;
         }
         public bool Calculate( string property = null, bool dragDrop = false)
         {

@@ -77,7 +77,7 @@ namespace WelriBex
 
                 // debug only
                 StringBuilder infos = new StringBuilder();
-                caption += " Status";
+                this.Text = caption += " Status";
                 infos.AppendLine($"OlevManagers.Count: {OlevManager.Count}");
                 infos.AppendLine(OlevManager.ToStringAll());
                 infos.AppendLine();

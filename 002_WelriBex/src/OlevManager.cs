@@ -396,7 +396,7 @@ namespace WelriBex
                         // block.
                         ev.welribex_activated = false;
                         var olev = GetOlev(at, null);
-                        if (olev != null)
+                        if (olev?.Model != null)
                         {
                             olev.Model.mEvent.welribex_activated = false;
                             olev._atControl.UpdateProperties("IsActiveForThis");
@@ -469,10 +469,10 @@ namespace WelriBex
 
             foreach (AppointmentItem at in res)
             {
-                if (_at.GlobalAppointmentID == at.GlobalAppointmentID) continue;
+                if (_at.GlobalAppointmentID == at.GlobalAppointmentID) { at.ReleaseComObject(); continue; }
 
                 bool isWelriBexAppointment = at.GetEvent()?.welribex_activated ?? false;
-                if (!isWelriBexAppointment) continue;
+                if (!isWelriBexAppointment) { at.ReleaseComObject(); continue; }
 
                 // Two ranges overlap when each starts before the other ends. Touching ends, such
                 // as 10:00 to 11:00 and 11:00 to 12:00, do not count.

@@ -18,6 +18,7 @@ namespace WelriBex
         private Office.IRibbonUI ribbon;
         public static RibbonWelriBex Instance;
         public bool? _isActiveForThis = null;
+        private object _isActiveForWindow = null;
 
 
         public RibbonWelriBex()
@@ -68,10 +69,11 @@ namespace WelriBex
         public Bitmap ButtonT_GetImage(Office.IRibbonControl control)
         {
             Bitmap ret = null;
-            // The active state is looked up lazily and cached until UpdateRibbon_IsActiveChanged
-            // clears it. The image and label callbacks share this one cache.
-            if (_isActiveForThis == null)
-                _isActiveForThis = IsWelriBexActiveForCurrentAppointment(control);
+            // The active state is looked up lazily and cached for the window that asked, until
+            // UpdateRibbon_IsActiveChanged clears it or another window asks. The image and label
+            // callbacks share this one cache.
+            if (_isActiveForThis == null || _isActiveForWindow != control.Context)
+                (_isActiveForThis, _isActiveForWindow) = (IsWelriBexActiveForCurrentAppointment(control), control.Context);
             if (Gateway.IsHealthy)
                 if (_isActiveForThis.Value)
                     ret = ResourceContainer.Instance.ImageActive;
@@ -84,8 +86,8 @@ namespace WelriBex
 
         public string ButtonT_GetLabel(Office.IRibbonControl control)
         {
-            if (_isActiveForThis == null)
-                _isActiveForThis = IsWelriBexActiveForCurrentAppointment(control);
+            if (_isActiveForThis == null || _isActiveForWindow != control.Context)
+                (_isActiveForThis, _isActiveForWindow) = (IsWelriBexActiveForCurrentAppointment(control), control.Context);
             if (Gateway.IsHealthy)
                 if (_isActiveForThis.Value)
                     return Strings.Active;
@@ -113,8 +115,8 @@ namespace WelriBex
 
                 if (!Gateway.IsActivated)
                 {
-                    AdvancedSettingsForm gatewayApiKeyForm = new AdvancedSettingsForm(true);
-                    gatewayApiKeyForm.ShowDialog();
+                    using (AdvancedSettingsForm gatewayApiKeyForm = new AdvancedSettingsForm(true))
+                        gatewayApiKeyForm.ShowDialog();
                     return;
                 }
                 if (control.Context is Explorer explorer)
@@ -161,8 +163,8 @@ namespace WelriBex
         public void DialogLauncher_Click(Office.IRibbonControl control)
         {
             Utils.LogMethodName("");
-            DialogLauncherForm dialogLauncherForm = new DialogLauncherForm(DialogLauncherFormPage.Default);
-            dialogLauncherForm.ShowDialog();
+            using (DialogLauncherForm dialogLauncherForm = new DialogLauncherForm(DialogLauncherFormPage.Default))
+                dialogLauncherForm.ShowDialog();
         }
 
 

@@ -241,7 +241,7 @@ namespace WelriBex
 				// 1033 (en-US) is used when there is no add-in instance to ask.
 				var lcid = 1033;
 				if (Globals.ThisAddIn != null)
-					lcid = Globals.ThisAddIn.Application.LanguageSettings.get_LanguageID(Office.MsoAppLanguageID.msoLanguageIDUI);
+					FormsSyncContext.Send(_ => lcid = Globals.ThisAddIn.Application.LanguageSettings.get_LanguageID(Office.MsoAppLanguageID.msoLanguageIDUI), null);
 
 				Utils.SetCultureInfo(lcid);
 
@@ -412,7 +412,7 @@ namespace WelriBex
 					}
 				}
 
-				SubscribeToEvents();
+				FormsSyncContext.Send(_ => SubscribeToEvents(), null);
 
 				var cleanup = Task.Factory.StartNew(TimerManager.CleanUp, TaskCreationOptions.LongRunning);
 
@@ -440,7 +440,7 @@ namespace WelriBex
 				Log.Fatal(ex, "Exception: ");
 				MessageBox.Show("Fatal Error, please consult the log", "WelriBex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 
-				Debugger.Break();
+				if (Debugger.IsAttached) Debugger.Break();
 				return;
 			}
 			finally
@@ -718,14 +718,15 @@ namespace WelriBex
 
 		/// <summary>
 		/// ItemRemove passes no item, so the explorer selection is taken as the removed
-		/// appointment.
+		/// appointment, unless it still lies in one of the calendars.
 		/// </summary>
 		private void Appointments_ItemRemove()
 		{
 			Utils.LogMethodName("");
 			var explorer = Globals.ThisAddIn.Application.ActiveExplorer();
 			var at = Utils.GetAppointmentItem(explorer?.Selection);
-			OlevManager.DeleteAppointment(at);
+			if (!at.CanAccessProperty() || !CalendarFolderList.Any(x => x.EntryID == (at.Parent as Outlook.MAPIFolder)?.EntryID))
+				OlevManager.DeleteAppointment(at);
 			at.ReleaseComObject();
 		}
 

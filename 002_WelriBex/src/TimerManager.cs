@@ -532,10 +532,11 @@ namespace WelriBex
                     if (folderCalendar == null || string.IsNullOrEmpty(folderCalendar.FullFolderPath)) continue;
                     if (WelriBexShared.Utils.IsExcludedFolder(folderCalendar, WelriBexShared.AppSettingsClass.ExcludedCalendar)) continue;
 
-                    folderCalendar.Items.IncludeRecurrences = true; //has to be here, otherwise results and performance are wrong
+                    var items = folderCalendar.Items;
+                    items.IncludeRecurrences = true; //has to be here, otherwise results and performance are wrong
                     try
                     {
-                        folderCalendar.Items.Sort("[Start]");
+                        items.Sort("[Start]");
                     }
                     catch (Exception ex)
                     {
@@ -543,7 +544,7 @@ namespace WelriBex
                         ex.ToString();
                     }
 
-                    var itemsCalendar = folderCalendar.Items.Restrict(filterEvenLogs);
+                    var itemsCalendar = items.Restrict(filterEvenLogs);
                     Log.Debug(
                         $"Refreshing appointments from calendar {folderCalendar.FullFolderPath}, items: ({itemsCalendar.Count})");
 
@@ -593,6 +594,7 @@ namespace WelriBex
                     }
 
                     folderCalendar.ReleaseComObject();
+                    folderCalendar = null;
                     store.ReleaseComObject();
                 }
 
@@ -837,8 +839,9 @@ namespace WelriBex
             Log.Debug($"Syncing contacts {folderContacts.FullFolderPath}, items: ({itemsContact.Count})");
             if (itemsContact.Count == 0) return 0;
             var batch = new List<ContactItem>();
+            var resolvedAddresses = new Dictionary<ContactItem, string>();
 
-            foreach (ContactItem contact in itemsContact)
+            foreach (ContactItem contact in itemsContact.OfType<ContactItem>())
             {
                 // Contacts beyond the batch size are not reached in this run. They still look
                 // unsynced, so a later run picks them up.
@@ -879,7 +882,7 @@ namespace WelriBex
                         }
                     }
 
-                    contact.Email1Address = strMailResolved;
+                    resolvedAddresses[contact] = strMailResolved;
                     batch.Add(contact);
                 }
                 else
@@ -901,6 +904,9 @@ namespace WelriBex
             if (batch.Count() > 0)
             {
                 var req = new WelriBexShared.ContactDto(batch);
+                // The resolved address is sent only; the contact keeps its own.
+                for (int i = 0; i < batch.Count; i++)
+                    if (resolvedAddresses.TryGetValue(batch[i], out var resolved)) req.contacts[i].email = resolved;
                 var rsp = WelriBexShared.Gateway.Instance.Contacts(req);
                 ContinueWithContactSync(rsp, batch);
             }

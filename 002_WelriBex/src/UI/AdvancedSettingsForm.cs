@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Text.Json;
 
 using Microsoft.Office.Interop.Outlook;
@@ -41,6 +42,7 @@ namespace WelriBex.UI
         private System.Windows.Forms.Button buttonRefreshAppointmentsX;
         private System.Windows.Forms.Button buttonRefreshContacts;
         private System.Windows.Forms.Button buttonRefreshSubstitutes;
+        private bool _listsFilled = false;
 
         /// <summary>
         /// With activation set, only the activation tab stays; the three exclusion tabs are removed
@@ -94,7 +96,8 @@ namespace WelriBex.UI
         private void AdvancedSettingsForm_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)
         {
             // Both lists are overwritten from the trees on every close, so a check mark toggled in
-            // the dialog takes effect when it closes.
+            // the dialog takes effect when it closes; trees that FillLists did not finish are not saved.
+            if (!_listsFilled) return;
             AppSettingsClass.ExcludedCalendar = GetSaveList(treeCalendar);
             AppSettingsClass.ExcludedContact = GetSaveList(treeContact);
         }
@@ -199,14 +202,15 @@ namespace WelriBex.UI
                     cFolder.ReleaseComObject();
                     store.ReleaseComObject();
                 }
+                // Free-text entries match no store or folder, so they come back as checked root nodes.
+                foreach (var entry in AppSettingsClass.ExcludedCalendar.Except(GetSaveList(treeCalendar)).ToList())
+                    treeCalendar.Nodes.Add(entry).Checked = true;
 
                 // The trees are expanded while updates are still suspended, so they are drawn only
                 // once when EndUpdate runs.
                 treeCalendar.ExpandAll();
                 treeContact.ExpandAll();
-
-                treeCalendar.EndUpdate();
-                treeContact.EndUpdate();
+                _listsFilled = true;
             }
             catch (System.Exception ex)
             {
@@ -214,6 +218,8 @@ namespace WelriBex.UI
             }
             finally
             {
+                treeCalendar.EndUpdate();
+                treeContact.EndUpdate();
                 if (ns != null) ns.ReleaseComObject();
                 if (cFolder != null) cFolder.ReleaseComObject();
             }
