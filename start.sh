@@ -8,4 +8,4 @@ export MONO_IOMAP=all
 mono stubs/WelriBexServer/bin/Debug/net48/WelriBexServer.exe 5080 &
 server=$!
 trap 'kill $server' EXIT
-mono stubs/Office/Host/bin/Debug/net48/OutlookHost.exe 002_WelriBex/src/bin/Debug/net48/WelriBex.dll stubs/Office/Host/mailbox.json
+mono stubs/Office/Host/bin/Debug/net48/OutlookHost.exe WelriBex/bin/Debug/net48/WelriBex.dll stubs/Office/Host/mailbox.json
