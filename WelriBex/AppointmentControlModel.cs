@@ -56,8 +56,8 @@ namespace WelriBex
             }
 
             mEvent = new Event(_at, false);
-            bool isZMSpecific = mEvent.IsWelriBexAppointment ?? false;
-            if (!isZMSpecific)
+            bool isWelriBexAppointment = mEvent.IsWelriBexAppointment ?? false;
+            if (!isWelriBexAppointment)
             {
                 OlevManager.SetDefaultValues(mEvent);
                 mEvent.IsWelriBexAppointment = false;

@@ -53,7 +53,7 @@ namespace WelriBex
             this.linkLabelWeb.TabIndex = 1;
             this.linkLabelWeb.TabStop = true;
             this.linkLabelWeb.Text = "linkLabelWeb";
-            this.linkLabelWeb.Click += new System.EventHandler(this.linkLabel1_Click);
+            this.linkLabelWeb.Click += new System.EventHandler(this.linkLabelWeb_Click);
             // 
             // labelDebug
             // 
@@ -82,7 +82,7 @@ namespace WelriBex
             this.linkLabelEMail.TabIndex = 4;
             this.linkLabelEMail.TabStop = true;
             this.linkLabelEMail.Text = "linkLabelEMail";
-            this.linkLabelEMail.Click += new System.EventHandler(this.linkLabel2_Click);
+            this.linkLabelEMail.Click += new System.EventHandler(this.linkLabelEMail_Click);
             // 
             // panelOffline
             // 

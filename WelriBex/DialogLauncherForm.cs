@@ -130,7 +130,7 @@ namespace WelriBex
                 // That handler chooses between the page and the offline panel.
                 webView.CoreWebView2InitializationCompleted +=
                         new EventHandler<CoreWebView2InitializationCompletedEventArgs>(
-                                WebView_CoreWebView2InitializationCompletedAsync
+                                WebView_CoreWebView2InitializationCompleted
                             );
 
                 CoreWebView2EnvironmentOptions options = null;
@@ -172,7 +172,7 @@ namespace WelriBex
         /// failure switches to the offline panel, and the web view is always the opposite of that
         /// panel.
         /// </summary>
-        private void WebView_CoreWebView2InitializationCompletedAsync(object sender, CoreWebView2InitializationCompletedEventArgs e)
+        private void WebView_CoreWebView2InitializationCompleted(object sender, CoreWebView2InitializationCompletedEventArgs e)
         {
             Utils.LogMethodName("");
             try
@@ -198,7 +198,7 @@ namespace WelriBex
         }
 
 
-        private void linkLabel1_Click(object sender, EventArgs e)
+        private void linkLabelWeb_Click(object sender, EventArgs e)
         {
             Utils.LogMethodName("");
             Close();
@@ -206,7 +206,7 @@ namespace WelriBex
             Process.Start("http://" + linkLabelWeb.Text);
         }
 
-        private void linkLabel2_Click(object sender, EventArgs e)
+        private void linkLabelEMail_Click(object sender, EventArgs e)
         {
             Utils.LogMethodName("");
             Close();

@@ -35,12 +35,12 @@ namespace WelriBex
         /// </summary>
         public string GetCustomUI(string ribbonID)
         {
-            string resourceName = "";
+            string customUI = "";
             if (ribbonID == "Microsoft.Outlook.Explorer")
-                resourceName = ResourceContainer.GetResourceString("RibbonExplorer.xml", typeof(RibbonWelriBex));
+                customUI = ResourceContainer.GetResourceString("RibbonExplorer.xml", typeof(RibbonWelriBex));
             else if (ribbonID == "Microsoft.Outlook.Appointment")
-                resourceName = ResourceContainer.GetResourceString("RibbonAppointment.xml", typeof(RibbonWelriBex));
-            return resourceName;
+                customUI = ResourceContainer.GetResourceString("RibbonAppointment.xml", typeof(RibbonWelriBex));
+            return customUI;
         }
         #endregion
 

@@ -687,10 +687,10 @@ namespace WelriBex
 				// settings.
 				if (iswelriBexAppt.HasValue == false || iswelriBexAppt.Value == false)
 				{
-					var eventy = new Event(at);
-					OlevManager.SetDefaultValues(eventy);
-					eventy.IsWelriBexAppointment = true;
-					at.UpdateEvent(eventy);
+					var ev = new Event(at);
+					OlevManager.SetDefaultValues(ev);
+					ev.IsWelriBexAppointment = true;
+					at.UpdateEvent(ev);
 				}
 			}
 			catch (Exception ex)

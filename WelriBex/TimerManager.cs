@@ -370,17 +370,17 @@ namespace WelriBex
         {
             WelriBexShared.Utils.LogMethodName();
             var deleteDate = DateTime.Now.AddDays(-14);
-            var swaggerLogs = Directory.GetFileSystemEntries(WelriBexShared.AppSettingsClass.AppDataPath + "\\Logs",
+            var files = Directory.GetFileSystemEntries(WelriBexShared.AppSettingsClass.AppDataPath + "\\Logs",
                 "WelriBex*.log",
                 SearchOption.TopDirectoryOnly);
-            swaggerLogs = swaggerLogs.Concat(Directory.GetFileSystemEntries(WelriBexShared.AppSettingsClass.AppDataPath, "QueuedRequests*.txt",
+            files = files.Concat(Directory.GetFileSystemEntries(WelriBexShared.AppSettingsClass.AppDataPath, "QueuedRequests*.txt",
                 SearchOption.TopDirectoryOnly)).ToArray();
 
-            foreach (var swaggerLog in swaggerLogs)
+            foreach (var file in files)
             {
-                var lastWriteTime = File.GetLastWriteTime(swaggerLog);
+                var lastWriteTime = File.GetLastWriteTime(file);
                 if (lastWriteTime < deleteDate)
-                    File.Delete(swaggerLog);
+                    File.Delete(file);
             }
         }
 
@@ -401,12 +401,12 @@ namespace WelriBex
 
                 // The window starts 24 hours before now. Example: at 10:00 today it covers
                 // anything ending after 10:00 yesterday.
-                var refreshTimeSpan = DateTime.Now.AddDays(-1);
+                var cutoff = DateTime.Now.AddDays(-1);
                 // Restrict compares dates as strings, so the cutoff is written with the "g"
                 // pattern of the current culture. That is the short date and time format Outlook
                 // parses.
-                var filterEvenLogs = "[End] > '" + refreshTimeSpan.ToString("g") +
-                                     "' AND [IsRecurring] = false";
+                var filter = "[End] > '" + cutoff.ToString("g") +
+                             "' AND [IsRecurring] = false";
 
                 foreach (Store store in ns.Stores)
                 {
@@ -414,7 +414,7 @@ namespace WelriBex
                     if (folderCalendar == null || string.IsNullOrEmpty(folderCalendar.FullFolderPath)) continue;
                     if (WelriBexShared.Utils.IsExcludedFolder(folderCalendar, WelriBexShared.AppSettingsClass.ExcludedCalendar)) continue;
 
-                    var itemsCalendar = folderCalendar.Items.Restrict(filterEvenLogs);
+                    var itemsCalendar = folderCalendar.Items.Restrict(filter);
                     Log.Debug(
                         $"Refreshing appointments (from server) from calendar {folderCalendar.FullFolderPath}, items: ({itemsCalendar.Count})");
 
@@ -429,7 +429,7 @@ namespace WelriBex
 
                             // The filter only checks End. This also drops items that started
                             // before the cutoff but end after it.
-                            if (start < refreshTimeSpan)
+                            if (start < cutoff)
                                 continue;
 
                             var tbEvent = calendarItem.GetEvent();
@@ -522,9 +522,9 @@ namespace WelriBex
                 }
 
                 if (ns == null) return;
-                var refreshTimeSpan = DateTime.Now.AddDays(-1);
-                var filterEvenLogs = "[End] > '" + refreshTimeSpan.ToString("g") +
-                                     "' AND [IsRecurring] = false";
+                var cutoff = DateTime.Now.AddDays(-1);
+                var filter = "[End] > '" + cutoff.ToString("g") +
+                             "' AND [IsRecurring] = false";
 
                 foreach (Store store in ns.Stores)
                 {
@@ -544,7 +544,7 @@ namespace WelriBex
                         ex.ToString();
                     }
 
-                    var itemsCalendar = items.Restrict(filterEvenLogs);
+                    var itemsCalendar = items.Restrict(filter);
                     Log.Debug(
                         $"Refreshing appointments from calendar {folderCalendar.FullFolderPath}, items: ({itemsCalendar.Count})");
 
@@ -558,7 +558,7 @@ namespace WelriBex
                             var end = calendarItem.End;
 
 
-                            if (end < refreshTimeSpan)
+                            if (end < cutoff)
                                 continue;
 
                             if (calendarItem.GetEvent()?.IsWelriBexAppointment != true)
@@ -639,7 +639,7 @@ namespace WelriBex
                 }
 
                 if (ns == null) return;
-                var refreshTimeSpan = DateTime.Now.AddDays(-1);
+                var cutoff = DateTime.Now.AddDays(-1);
 
                 foreach (Store store in ns.Stores)
                 {
@@ -687,18 +687,18 @@ namespace WelriBex
                             if (tbEvent.recurrence_pattern == null) continue;
 
                             var end = tbEvent.recurrence_pattern.PatternEndDate;
-                            if (end < refreshTimeSpan && tbEvent.recurrence_pattern.NoEndDate != true)
+                            if (end < cutoff && tbEvent.recurrence_pattern.NoEndDate != true)
                             {
                                 continue;
                             }
 
-                            var referenceMember = false;
+                            var isModified = false;
                             // A missing sync time counts as DateTime.MinValue, so a series that
                             // was never synced is always sent.
                             if ((tbEvent.SyncTime ?? DateTime.MinValue) < calendarItem.LastModificationTime)
-                                referenceMember = true;
+                                isModified = true;
 
-                            if (!referenceMember) continue;
+                            if (!isModified) continue;
                             if (OlevManager.UpdateServer(calendarItem)) cnt++;
                         }
                         catch (Exception ex)

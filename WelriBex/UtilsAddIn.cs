@@ -20,8 +20,8 @@ namespace WelriBex
 
             // Allowed window is the event widened by lead and run-on minutes, e.g. 10:00–11:00
             // with lead 15 and run-on 30 gives 09:45–11:30.
-            DateTime FoundEarliest = ev.start_time.AddMinutes(-lead_time);
-            DateTime FoundLatest = ev.end_time.AddMinutes(run_on_time);
+            DateTime earliestStart = ev.start_time.AddMinutes(-lead_time);
+            DateTime latestEnd = ev.end_time.AddMinutes(run_on_time);
 
             IList<WelriBexShared.SubstituteTime> EventSubs = ev.Substitutes;
             if (ev.Substitutes != null && ev.Substitutes.Count > 0)
@@ -30,7 +30,7 @@ namespace WelriBex
                 {
                     // A substitute ending exactly at the window edge is kept; only strictly
                     // earlier starts or later ends clear the list.
-                    if ((sub.start_time < FoundEarliest) || (sub.end_time > FoundLatest))
+                    if ((sub.start_time < earliestStart) || (sub.end_time > latestEnd))
                     {
                         // Reassigning the property leaves the list being enumerated untouched, so
                         // the loop continues over the old list.
@@ -51,14 +51,14 @@ namespace WelriBex
                         {
                             // The exception is checked through a temporary event built from its
                             // own times and minutes, so its window is independent of the series.
-                            WelriBexShared.Event np = new WelriBexShared.Event() {
+                            WelriBexShared.Event exceptionEvent = new WelriBexShared.Event() {
                                 Substitutes = ex.EventX.Substitutes, 
                                 lead_time = ex.EventX.lead_time,
                                 run_on_time = ex.EventX.run_on_time,
                                 start_time = ex.EventX.start_time,
                                 end_time = ex.EventX.end_time
                             };
-                            if (RemoveInvalidSubstitutes(np) == true)
+                            if (RemoveInvalidSubstitutes(exceptionEvent) == true)
                             {
                                 // Clearing goes through the exception itself because only the
                                 // temporary copy's property was replaced by the recursive call.

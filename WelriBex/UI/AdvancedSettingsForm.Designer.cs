@@ -211,7 +211,7 @@ namespace WelriBex.UI
             resources.ApplyResources(buttonServerSettings, "buttonServerSettings");
             buttonServerSettings.Name = "buttonServerSettings";
             buttonServerSettings.UseVisualStyleBackColor = true;
-            buttonServerSettings.Click += ButtonServerSettings_ClickAsync;
+            buttonServerSettings.Click += ButtonServerSettings_Click;
             // 
             // buttonRefreshHealth
             // 

@@ -341,7 +341,7 @@ namespace WelriBex.UI
             SetHealthImage();
         }
 
-        private void ButtonServerSettings_ClickAsync(object sender, EventArgs e)
+        private void ButtonServerSettings_Click(object sender, EventArgs e)
         {
             Utils.LogMethodName();
 
