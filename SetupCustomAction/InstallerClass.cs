@@ -58,7 +58,7 @@ namespace SetupCustomAction
                 RegistryKey key;
                 // CreateSubKey opens the key if it exists and creates the whole path otherwise, so
                 // this works on both first install and reinstall.
-                key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Weldevo\WelriBex", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                key = Registry.CurrentUser.CreateSubKey(_settingsRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 if (key != null)
                     key.SetValue("InstalledDateTime", DateTime.Now.ToString("yyyy-MM-dd HH:mm"), RegistryValueKind.String);
                 key?.Close();

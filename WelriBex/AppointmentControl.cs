@@ -185,14 +185,9 @@ namespace WelriBex
         {
             Utils.LogMethodName();
 
-            if (control is DateTimePicker)
-            {
-                // The task is started and not awaited, so the blink runs in the background while
-                // focus moves at once.
-                var taskBlink = Task.Factory.StartNew(() => BlinkInvoked(control as DateTimePicker));
-            }
-            else
-                Task.Factory.StartNew(() => BlinkInvoked(control));
+            // The task is started and not awaited, so the blink runs in the background while
+            // focus moves at once.
+            Task.Factory.StartNew(() => BlinkInvoked(control));
 
             ActiveControl = control;
             control.Focus();

@@ -92,8 +92,7 @@ namespace WelriBex
                     infos.AppendLine($"ItemsList.Count: {Globals.ThisAddIn.ItemsList.Count}");
                     foreach (var appItem in Globals.ThisAddIn?.ItemsList)
                     {
-                        var items = appItem.Count;
-                        infos.AppendLine($"ItemsList.Items.Count: {items}");
+                        infos.AppendLine($"ItemsList.Items.Count: {appItem.Count}");
                     }
                     infos.AppendLine();
                 }

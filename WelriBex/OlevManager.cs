@@ -65,7 +65,6 @@ namespace WelriBex
                         return false;
 
                     Utils.LogMethodName();
-                    string subject = at.Subject;
 
                     Utils.LogMethodName($"Calling new Event(at, loadX: true) in UpdateAppointment()");
                     Event localEvent = new Event(at, loadX: true);
@@ -243,7 +242,6 @@ namespace WelriBex
                     if (at.Duration <= 0)
                         return false;
 
-                    string gaid = at.GlobalAppointmentID;
                     string subject = at.Subject;
 
                     Event ev = new Event(at, loadX: true);
@@ -335,8 +333,7 @@ namespace WelriBex
                     ev = new Event(at, loadX: true);
                     UtilsAddIn.RemoveInvalidSubstitutes(ev);
                     var xDto = Gateway.Instance.Event(ev, Method.PATCH);
-                    bool rc = HandleServerResponse(xDto, at);
-                    return rc;
+                    return HandleServerResponse(xDto, at);
                 }
                 catch (Exception ex)
                 {
@@ -779,8 +776,6 @@ namespace WelriBex
             Utils.LogMethodName();
             if (Model != null && Model.IsDirty)
             {
-                bool saved = _at.Saved;
-
                 if (AppointmentItemExtensions.IsUserPropertyUpdating) return;   // Do not save if we are updating userproperty
                 if (IsSaving) return;
 
@@ -901,7 +896,7 @@ namespace WelriBex
             if (_explorer != null)
                 _customTaskPane.Visible = AppSettingsClass.IsAppointmentControlVisible;
             else if (visible.HasValue)
-                _customTaskPane.Visible = visible.Value && AppSettingsClass.IsAppointmentControlVisible; // VIEW-1
+                _customTaskPane.Visible = visible.Value && AppSettingsClass.IsAppointmentControlVisible;
             else
                 _customTaskPane.Visible = !_customTaskPane.Visible;
         }
@@ -910,8 +905,7 @@ namespace WelriBex
         {
             try
             {
-                string str = _at.Subject + (_customTaskPane?.Control == null ? " - " : " + ") + _at.Start.ToString("yyyy-MM-dd HH:mm");
-                return str;
+                return _at.Subject + (_customTaskPane?.Control == null ? " - " : " + ") + _at.Start.ToString("yyyy-MM-dd HH:mm");
             }
             catch { return "Cannot read properties"; }
         }

@@ -60,7 +60,7 @@ namespace WelriBex
 			FormsSyncContext = (WindowsFormsSynchronizationContext)SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
 			// LongRunning gives the initialization its own thread, so Outlook's startup is not
 			// held up by network calls. Failures are handled inside InitializeInBackground.
-			var initTask = Task.Factory.StartNew(InitializeInBackground, TaskCreationOptions.LongRunning);
+			Task.Factory.StartNew(InitializeInBackground, TaskCreationOptions.LongRunning);
 		}
 
 		private void InitializeInBackground()
@@ -135,9 +135,8 @@ namespace WelriBex
 					return;
 				}
 				Utils.LogToFile(fs, @"Found: " + currentDir + @"\appsettings.json");
-				IConfigurationRoot? configuration = null;
 				// The optional environment file overrides keys from appsettings.json.
-				configuration = new ConfigurationBuilder()
+				var configuration = new ConfigurationBuilder()
 							   .SetBasePath(currentDir)
 							   .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
 							   .AddJsonFile($"appsettings.{AppSettingsClass.EnvironmentName}.json", optional: true, reloadOnChange: true)
@@ -380,7 +379,7 @@ namespace WelriBex
 					Globals.ThisAddIn.SetLoggingLevelSwitch(LogEventLevel.Verbose);
 
 				// Make sure Substitutions is loaded
-				var subs = Substitutes.Instance;
+				_ = Substitutes.Instance;
 
 				// Check for new version on the server
 				var currentVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
@@ -414,7 +413,7 @@ namespace WelriBex
 
 				FormsSyncContext.Send(_ => SubscribeToEvents(), null);
 
-				var cleanup = Task.Factory.StartNew(TimerManager.CleanUp, TaskCreationOptions.LongRunning);
+				Task.Factory.StartNew(TimerManager.CleanUp, TaskCreationOptions.LongRunning);
 
 				// In debug builds the first refresh and sync are skipped; timers still start.
 				if (!AppSettingsClass.IsDebug)
@@ -569,7 +568,6 @@ namespace WelriBex
 				var caption = explorer.Caption;
 				var atSel = Utils.GetAppointmentItem(clipboardContent);
 				if (atSel == null) return; // if selection is null
-				var start = atSel.Start.ToString("yyyy-MM-dd HH:mm");			
 				Utils.LogMethodName(" - " + Utils.ToString(atSel) + ", " + caption);
 				var olev = OlevManager.GetOlev(atSel, explorer);
 				if (olev == null)
@@ -662,7 +660,6 @@ namespace WelriBex
 			// Items from excluded calendars stay untouched when moved to the deleted folder.
 			if (at.IsExcludedCalendar())
 				return;
-			var explorer = Globals.ThisAddIn.Application.ActiveExplorer();
 			OlevManager.DeleteAppointment(at);
 		}
 
@@ -707,8 +704,6 @@ namespace WelriBex
 				var at = Utils.GetAppointmentItem(item);
 				if (at == null) return;
 				if (!at.CanAccessProperty()) return;
-
-				var str = Utils.ToString(at);
 			}
 			catch (Exception ex)
 			{
@@ -772,8 +767,7 @@ namespace WelriBex
 		#region Ribbon
 		protected override Office.IRibbonExtensibility CreateRibbonExtensibilityObject()
 		{
-			var ribbon = new RibbonWelriBex();
-			return ribbon;
+			return new RibbonWelriBex();
 		}
 		#endregion 
 

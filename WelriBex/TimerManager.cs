@@ -423,8 +423,6 @@ namespace WelriBex
                         try
                         {
                             var subject = calendarItem.Subject;
-                            var meetingStatus = calendarItem.MeetingStatus;
-                            var responseStatus = calendarItem.ResponseStatus;
                             var start = calendarItem.Start;
 
                             // The filter only checks End. This also drops items that started
@@ -553,8 +551,6 @@ namespace WelriBex
                         try
                         {
                             var subject = calendarItem.Subject;
-                            var meetingStatus = calendarItem.MeetingStatus;
-                            var responseStatus = calendarItem.ResponseStatus;
                             var end = calendarItem.End;
 
 
@@ -667,13 +663,10 @@ namespace WelriBex
                         $"Refreshing calendar {folderCalendar.FullFolderPath}, recurring items: ({itemsCalendar.Count})");
                     foreach (AppointmentItem calendarItem in itemsCalendar)
                     {
-                        WelriBexShared.RecurrenceException exception = null;
                         WelriBexShared.Event tbEvent = null;
                         try
                         {
                             var subject = calendarItem.Subject;
-                            var meetingStatus = calendarItem.MeetingStatus;
-                            var responseStatus = calendarItem.ResponseStatus;
 
                             tbEvent = new WelriBexShared.Event(calendarItem, true);
                             // A pattern that fails to load is skipped for this run and tried again
@@ -708,10 +701,6 @@ namespace WelriBex
                         finally
                         {
                             calendarItem.ReleaseComObject();
-                            if (exception != null)
-                            {
-                                exception = null;
-                            }
                         }
                     }
 
